@@ -624,7 +624,7 @@ namespace SELLELOR.Data.FolderOperator
 
                 foreach (DirectoryInfo dir in di.GetDirectories())
                 {
-                    Directory.Delete (dir.FullName);
+                    Directory.Delete (dir.FullName, true);
                 }                
             }
             catch (Exception ex)
