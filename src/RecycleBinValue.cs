@@ -1,0 +1,7 @@
+namespace SELLELOR.Data.EnvironmentData.ValueObject
+{
+    public class RecycleBinValue
+    {
+        public string FolderPath { get; set; }
+    }
+}
