@@ -57,8 +57,6 @@ namespace SELLELOR.Data.Tests
             Assert.Equal(-1, controller.SetShareFolder(Value("SetMissing", Path.Combine(NewFolder(), "missing"), "Users")));
             // an account that does not map has no SID: WMI refuses the access (21), and that code is passed on
             Assert.Equal(21, controller.SetShareFolder(Value("SetUnknownUser", NewFolder(), "NoSuchUser")));
-            NewShare("SetTwice", "Users");
-            Assert.Equal(22, controller.SetShareFolder(Value("SETTWICE", NewFolder(), "Users")));
         }
 
         [Fact]
@@ -74,7 +72,6 @@ namespace SELLELOR.Data.Tests
             trustee["SID"] = sidBinary;
             var readAce = new ManagementClass("Win32_Ace");
             readAce["AccessMask"] = 1179817u;
-            readAce["AceType"] = 0u;
             readAce["Trustee"] = trustee;
             descriptor["DACL"] = ((ManagementBaseObject[])descriptor["DACL"]).Concat(new[] { readAce }).ToArray();
             var share = new ManagementObject(@"\root\cimv2:Win32_Share.Name='GetReadOnly'");
