@@ -201,9 +201,14 @@ namespace System.Management
                         share["Name"] = name;
                         share["Path"] = inParameters["Path"];
                         share["Type"] = Convert.ToUInt32(inParameters["Type"]);
-                        return SetShareInfo(share, inParameters, true);
+                        uint result = SetShareInfo(share, inParameters);
+                        if (result == SUCCESS)
+                        {
+                            shares.Add(name, share);
+                        }
+                        return result;
                     case "Win32_Share.SetShareInfo":
-                        return found ? SetShareInfo(share, inParameters, false) : NET_NAME_NOT_FOUND;
+                        return found ? SetShareInfo(share, inParameters) : NET_NAME_NOT_FOUND;
                     case "Win32_Share.Delete":
                         return found && shares.Remove(shareName) ? SUCCESS : NET_NAME_NOT_FOUND;
                     case "Win32_LogicalShareSecuritySetting.GetSecurityDescriptor":
@@ -223,7 +228,7 @@ namespace System.Management
         }
 
         // Takes MaximumAllowed, Description and the DACL of Access; an ACE whose trustee has no SID is refused.
-        private static uint SetShareInfo(ManagementObject share, ManagementBaseObject inParameters, bool create)
+        private static uint SetShareInfo(ManagementObject share, ManagementBaseObject inParameters)
         {
             var access = (ManagementBaseObject)inParameters["Access"];
             var acl = (ManagementBaseObject[])access?["DACL"] ?? new ManagementBaseObject[0];
@@ -237,10 +242,6 @@ namespace System.Management
             share["MaximumAllowed"] = inParameters["MaximumAllowed"];
             share["Description"] = inParameters["Description"];
             share["DACL"] = acl.Clone();
-            if (create)
-            {
-                shares.Add((string)share["Name"], share);
-            }
             return SUCCESS;
         }
 
