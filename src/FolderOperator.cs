@@ -157,7 +157,7 @@ namespace SELLELOR.Data.FolderOperator
                     List<ManagementBaseObject> acl;
                     ManagementBaseObject[] acl_Old;
 
-                    uint uiMaximumAllowed = 5;
+                    uint? uiMaximumAllowed = 5;
                     string sDescription = string.Empty;
                     
                     ManagementBaseObject descriptor = GetDescriptor(userInfoData.ShareName);
@@ -176,13 +176,13 @@ namespace SELLELOR.Data.FolderOperator
                     foreach (UserNameParam data in userInfoData.UserName)
                     {
                         ShareUser ShareUser_User_Each = new ShareUser();
-                        if (data.sDomainName.Length != 0)
+                        if (data.sDomainName.Length != 0 && !data.sDomainName.Equals (System.Environment.MachineName))
                         {
                             ShareUser_User_Each.AccountName = data.sUserName + "@" + data.sDomainName;
                         }
                         else
                         {
-                            // user domain is empty -> this user is local
+                            // user domain is empty or same with local machine name -> this user is local
                             ShareUser_User_Each.AccountName = Environment.MachineName + "\\" + data.sUserName;
                         }
 
@@ -229,7 +229,7 @@ namespace SELLELOR.Data.FolderOperator
                             }
                             else
                             {
-                                uiMaximumAllowed = 0;
+                                uiMaximumAllowed = null;
                             }
 
                             if (oItem.Properties["Description"].Value != null)
@@ -289,7 +289,7 @@ namespace SELLELOR.Data.FolderOperator
                     List<ShareUser> userInfo = new List<ShareUser>();
 
                     ManagementBaseObject delete_ace = null;
-                    uint oldValue = 0;
+                    uint? oldValue = null;
                     string sOldDescript = null;
                     foreach (UserNameParam data in userInfoData.UserName)
                     {
@@ -428,13 +428,13 @@ namespace SELLELOR.Data.FolderOperator
                     foreach (UserNameParam data in monitoringFolderValue.UserName)
                     {
                         ShareUser userInfoData = new ShareUser();
-                        if (data.sDomainName.Length != 0)
+                        if (data.sDomainName.Length != 0 && !data.sDomainName.Equals (System.Environment.MachineName))
                         {
                             userInfoData.AccountName = data.sUserName + "@" + data.sDomainName;
                         }
                         else
                         {
-                            // user domain is empty -> this user is local
+                            // user domain is empty or same with local machine name -> this user is local
                             userInfoData.AccountName = Environment.MachineName + "\\" + data.sUserName;
                         }
 

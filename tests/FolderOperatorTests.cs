@@ -33,6 +33,11 @@ namespace SELLELOR.Data.Tests
             return controller.GetFolderUserData(shareName, bAllUser).Select(user => user.sDomainName + "\\" + user.sUserName).ToArray();
         }
 
+        private static object MaximumAllowed(string shareName)
+        {
+            return new ManagementObjectSearcher("SELECT * FROM Win32_Share").Get().Cast<ManagementObject>().Single(share => (string)share["Name"] == shareName)["MaximumAllowed"];
+        }
+
         private string NewShare(string shareName, params string[] users)
         {
             string folder = NewFolder();
@@ -43,7 +48,9 @@ namespace SELLELOR.Data.Tests
         [Fact]
         public void SetShareFolder_SharesWithEachUser_HiddenNameEndsWithDollar()
         {
-            var value = Value("SetHidden", NewFolder(), "Users", "Administrators");
+            var value = Value("SetHidden", NewFolder(), "Users");
+            // a local user as GetFolderUserData returns it, with the host's name as its domain
+            value.UserName.Add(new UserNameParam { sDomainName = "BUILTIN", sUserName = "Administrators" });
             value.HidenFolder = true;
 
             Assert.Equal(0, controller.SetShareFolder(value));
@@ -87,8 +94,13 @@ namespace SELLELOR.Data.Tests
         {
             NewShare("AddUsers", "Users");
 
-            Assert.Equal(0, controller.AddFolderUserData(Value("AddUsers", null, "Administrators", "Guests")));
+            var value = Value("AddUsers", null, "Administrators");
+            value.UserName.Add(new UserNameParam { sDomainName = "BUILTIN", sUserName = "Guests" });
+
+            Assert.Equal(0, controller.AddFolderUserData(value));
             Assert.Equal(new[] { "BUILTIN\\Users", "BUILTIN\\Administrators", "BUILTIN\\Guests" }, Users("AddUsers", true));
+            // a share with no limit of users keeps none
+            Assert.Null(MaximumAllowed("AddUsers"));
             Assert.Equal(-1, controller.AddFolderUserData(Value("AddUsers", null)));
             Assert.Equal(-1, controller.AddFolderUserData(Value("AddUnknown", null, "Users")));
         }
@@ -103,6 +115,7 @@ namespace SELLELOR.Data.Tests
 
             Assert.Equal(0, controller.DeleteFolderUserData(value));
             Assert.Equal(new[] { "BUILTIN\\Administrators" }, Users("DeleteUsers", true));
+            Assert.Null(MaximumAllowed("DeleteUsers"));
             Assert.Equal(-1, controller.DeleteFolderUserData(Value("DeleteUsers", null)));
             Assert.Equal(-1, controller.DeleteFolderUserData(Value("DeleteUnknown", null, "Users")));
         }
