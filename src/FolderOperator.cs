@@ -50,7 +50,6 @@ namespace SELLELOR.Data.FolderOperator
             try
             {
                 List<UserNameParam> UserListData = new List<UserNameParam>();
-                object accessMask = 0;
                 ManagementBaseObject descriptor = GetDescriptor(sShareName);
                 if (descriptor == null)
                 {
@@ -78,8 +77,7 @@ namespace SELLELOR.Data.FolderOperator
 
                     if (!bAllUser)
                     {
-                        accessMask = row["AccessMask"];
-                        int accessMaskValue = int.Parse(accessMask.ToString());
+                        int accessMaskValue = int.Parse(row["AccessMask"].ToString());
                         if (accessMaskValue != (int)ShareMode.SHARE_READ)    // this is share user.
                         {
                             SIDList.Add((byte[])ace["SID"]);
@@ -284,8 +282,6 @@ namespace SELLELOR.Data.FolderOperator
                         return -1;
                     }
 
-                    var managementClass = new ManagementClass(new ManagementPath("Win32_Ace"));
-
                     List<ShareUser> userInfo = new List<ShareUser>();
 
                     ManagementBaseObject delete_ace = null;
@@ -392,7 +388,6 @@ namespace SELLELOR.Data.FolderOperator
         {
             bool bfound = false;
             ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("select * from win32_share");
-            ManagementClass managementClass = new ManagementClass("Win32_Share");
             foreach (ManagementObject mo in moSearcher.Get())
             {
                 var tempValue = mo[key].ToString().ToUpper();
@@ -446,8 +441,7 @@ namespace SELLELOR.Data.FolderOperator
                     // A hidden share name ends with "$".
                     if (monitoringFolderValue.HidenFolder)
                     {
-                        string buffer = monitoringFolderValue.ShareName;
-                        if (!buffer.EndsWith("$"))
+                        if (!monitoringFolderValue.ShareName.EndsWith("$"))
                         {
                             monitoringFolderValue.ShareName = monitoringFolderValue.ShareName + "$";
                         }
@@ -556,7 +550,7 @@ namespace SELLELOR.Data.FolderOperator
 
                 foreach (ManagementObject oItem in oColl)
                 {
-                    if (oItem.Properties["Path"].Value.ToString().ToUpper() == sFolderPath.ToString().ToUpper())
+                    if (oItem.Properties["Path"].Value.ToString().ToUpper() == sFolderPath.ToUpper())
                     {
                         return true;
                     }
@@ -584,7 +578,7 @@ namespace SELLELOR.Data.FolderOperator
 
                 foreach (ManagementObject oItem in oColl)
                 {
-                    if (oItem.Properties["Path"].Value.ToString().ToUpper() == sFolderPath.ToString().ToUpper())
+                    if (oItem.Properties["Path"].Value.ToString().ToUpper() == sFolderPath.ToUpper())
                     {
                         return (string)oItem.Properties["Name"].Value;                       
                     }
