@@ -99,7 +99,7 @@ namespace SELLELOR.Data.FolderOperator
                 foreach (byte[] SID in SIDList)
                 {
 
-                    lastWin32Error = 0;
+                    lastWin32Error = NO_ERROR;
                     cchName = (uint)name.Capacity;
                     cchReferencedDomainName = (uint)referencedDomainName.Capacity;
                     if (!LookupAccountSid(null, SID, name, ref cchName, referencedDomainName,
@@ -110,7 +110,7 @@ namespace SELLELOR.Data.FolderOperator
                             {
                                 name.EnsureCapacity((int)cchName);
                                 referencedDomainName.EnsureCapacity((int)cchReferencedDomainName);
-                                lastWin32Error = 0;
+                                lastWin32Error = NO_ERROR;
                                 if (!LookupAccountSid(null, SID, name, ref cchName, referencedDomainName,
                                             ref cchReferencedDomainName, out sidUse))
                                 {
@@ -120,7 +120,7 @@ namespace SELLELOR.Data.FolderOperator
 
                             }
                         }
-                    if (lastWin32Error == 0)
+                    if (lastWin32Error == NO_ERROR)
                     {
                         UserNameParam monitoringFolderList = new UserNameParam();
                         monitoringFolderList.sDomainName = referencedDomainName.ToString();
@@ -634,7 +634,7 @@ namespace SELLELOR.Data.FolderOperator
             try
             {
                 var managementClass = new ManagementClass(new ManagementPath("Win32_SecurityDescriptor"));
-                managementClass["ControlFlags"] = 4;
+                managementClass["ControlFlags"] = ControlFlags.DiscretionaryAclPresent;
                 managementClass["DACL"] = GetAces(shareUsers);
 
                 return managementClass;
