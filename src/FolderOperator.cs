@@ -59,7 +59,7 @@ namespace SELLELOR.Data.FolderOperator
 
                 ManagementBaseObject[] acl = (ManagementBaseObject[])descriptor["DACL"];
 
-                ManagementBaseObject ace;
+                ManagementBaseObject trustee;
                 List<byte[]> SIDList = new List<byte[]>();
 
                 // In the case there's no user for shared folder
@@ -70,22 +70,22 @@ namespace SELLELOR.Data.FolderOperator
                     return UserListData;
                 }
 
-                foreach (ManagementBaseObject row in acl)
+                foreach (ManagementBaseObject ace in acl)
                 {
 
-                    ace = (ManagementBaseObject)row["Trustee"];
+                    trustee = (ManagementBaseObject)ace["Trustee"];
 
                     if (!bAllUser)
                     {
-                        int accessMaskValue = int.Parse(row["AccessMask"].ToString());
+                        int accessMaskValue = int.Parse(ace["AccessMask"].ToString());
                         if (accessMaskValue != (int)ShareMode.SHARE_READ)    // this is share user.
                         {
-                            SIDList.Add((byte[])ace["SID"]);
+                            SIDList.Add((byte[])trustee["SID"]);
                         }
                     }
                     else
                     {
-                        SIDList.Add((byte[])ace["SID"]);
+                        SIDList.Add((byte[])trustee["SID"]);
                     }
                 }
 
@@ -122,10 +122,10 @@ namespace SELLELOR.Data.FolderOperator
                         }
                     if (lastWin32Error == NO_ERROR)
                     {
-                        UserNameParam monitoringFolderList = new UserNameParam();
-                        monitoringFolderList.sDomainName = referencedDomainName.ToString();
-                        monitoringFolderList.sUserName = name.ToString();
-                        UserListData.Add(monitoringFolderList);
+                        UserNameParam userNameParam = new UserNameParam();
+                        userNameParam.sDomainName = referencedDomainName.ToString();
+                        userNameParam.sUserName = name.ToString();
+                        UserListData.Add(userNameParam);
                     }
                 }
                 if (UserListData.Count == 0)
@@ -422,19 +422,19 @@ namespace SELLELOR.Data.FolderOperator
 
                     foreach (UserNameParam data in monitoringFolderValue.UserName)
                     {
-                        ShareUser userInfoData = new ShareUser();
+                        ShareUser shareUser = new ShareUser();
                         if (data.sDomainName.Length != 0 && !data.sDomainName.Equals (System.Environment.MachineName))
                         {
-                            userInfoData.AccountName = data.sUserName + "@" + data.sDomainName;
+                            shareUser.AccountName = data.sUserName + "@" + data.sDomainName;
                         }
                         else
                         {
                             // user domain is empty or same with local machine name -> this user is local
-                            userInfoData.AccountName = Environment.MachineName + "\\" + data.sUserName;
+                            shareUser.AccountName = Environment.MachineName + "\\" + data.sUserName;
                         }
 
-                        userInfoData.ShareMode = ShareMode.SHARE_FULL;
-                        userInfo.Add(userInfoData);
+                        shareUser.ShareMode = ShareMode.SHARE_FULL;
+                        userInfo.Add(shareUser);
                     }
                     
                     inputArgs["Description"] = "";
