@@ -7,7 +7,7 @@ using SELLELOR.Data.FolderOperator;
 
 namespace SELLELOR.Data.Example
 {
-    // Shares a folder with the given accounts, then calls each job of FolderOperatorController in turn.
+    // Shares a folder with the given accounts, then calls each of FolderOperatorController's methods in turn.
     public class Program
     {
         public static int Main(string[] args)
